@@ -1,0 +1,43 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace ClsConexionBD.Tests
+{
+  /// <summary>
+  /// Starts the SQL Server stand-in of stubs/ on a fresh SQLite file for the tests that need it,
+  /// and stops it at the end. App.config points ClsConexionEncrip at the same port.
+  /// </summary>
+  public class ServidorFixture : IDisposable
+  {
+    public const int Puerto = 14333;
+    private readonly Process Servidor;
+    private readonly string Archivo = Path.GetTempFileName();
+
+    public ServidorFixture()
+    {
+      string Raiz = AppDomain.CurrentDomain.BaseDirectory;
+      while (!File.Exists(Path.Combine(Raiz, "stubs", "sqlserver.py")))
+        Raiz = Path.GetDirectoryName(Raiz.TrimEnd('/'));
+      Servidor = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Raiz, "stubs", "sqlserver.py") + "\" --port " + Puerto +
+        " --database Pruebas --user usuario --password clave --file \"" + Archivo + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+      // The stand-in prints its first line once it listens.
+      Servidor.StandardOutput.ReadLine();
+    }
+
+    public ClsConexion Conexion()
+    {
+      return new ClsConexion { Ser = "127.0.0.1," + Puerto, Bd = "Pruebas", UsrDb = "usuario", UsrDbPass = "clave" };
+    }
+
+    public void Dispose()
+    {
+      Servidor.Kill();
+      File.Delete(Archivo);
+    }
+  }
+
+  [CollectionDefinition("Servidor")]
+  public class ServidorCollection : ICollectionFixture<ServidorFixture> { }
+}
