@@ -21,7 +21,8 @@ INSERT_BULK = re.compile(r'insert bulk (.+?) \(', re.I)
 
 
 def b_varchar(text):
-  return bytes([len(text)]) + text.encode('utf-16-le')
+  data = text.encode('utf-16-le')
+  return bytes([len(data) // 2]) + data
 
 
 def token(kind, body):
@@ -38,7 +39,7 @@ def done(status, count=None, kind=0xFD):
 
 def error(number, severity, message):
   text = message.encode('utf-16-le')
-  return token(0xAA, struct.pack('<iBBH', number, 1, severity, len(message)) + text
+  return token(0xAA, struct.pack('<iBBH', number, 1, severity, len(text) // 2) + text
                + b_varchar('sqlserver.py') + b_varchar('') + struct.pack('<i', 1))
 
 

@@ -94,9 +94,16 @@ namespace ClsConexionBD.Tests
     public void GuardaImagenBDEscribeElEquipo197YObtieneImagenBDLaLee()
     {
       Conexion.EjecutaSQL("create table Ctrl_Equipos (Id_Equipo int, CodigoQR image); insert into Ctrl_Equipos values (197, null); insert into Ctrl_Equipos values (198, null)");
-      var Imagen = new PictureBox { Image = new Bitmap(120, 80) };
+      // Random pixels keep the PNG well over one 8000-byte packet.
+      var Mapa = new Bitmap(120, 80);
+      var Azar = new Random(1);
+      for (int x = 0; x < 120; x++)
+        for (int y = 0; y < 80; y++)
+          Mapa.SetPixel(x, y, Color.FromArgb(Azar.Next(256), Azar.Next(256), Azar.Next(256)));
+      var Imagen = new PictureBox { Image = Mapa };
       Conexion.GuardaImagenBD("", Imagen);
       byte[] Bytes = Conexion.ObtieneImagenBD("select CodigoQR from Ctrl_Equipos where Id_Equipo=197");
+      Assert.True(Bytes.Length > 20000);
       using (var Leida = Image.FromStream(new MemoryStream(Bytes)))
         Assert.Equal(new Size(120, 80), Leida.Size);
       Assert.Equal(DBNull.Value, Conexion.RealizaConsulta("select CodigoQR from Ctrl_Equipos where Id_Equipo=198").Rows[0][0]);
