@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -20,11 +19,7 @@ namespace ClsConexionBD.Tests
     [Fact]
     public void PreparaConexionDesencriptaLosAjustes()
     {
-      var Cadena = new SqlConnectionStringBuilder(Conexion.PreparaConexion());
-      Assert.Equal("127.0.0.1," + ServidorFixture.Puerto, Cadena.DataSource);
-      Assert.Equal("Pruebas", Cadena.InitialCatalog);
-      Assert.Equal("usuario", Cadena.UserID);
-      Assert.Equal("clave", Cadena.Password);
+      ServidorFixture.ApuntaAlServidor(Conexion.PreparaConexion());
     }
 
     [Fact]

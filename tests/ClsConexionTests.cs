@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -11,23 +10,17 @@ namespace ClsConexionBD.Tests
   [Collection("Servidor")]
   public class ClsConexionTests
   {
-    private readonly ServidorFixture Servidor;
     private readonly ClsConexion Conexion;
 
     public ClsConexionTests(ServidorFixture servidor)
     {
-      Servidor = servidor;
       Conexion = servidor.Conexion();
     }
 
     [Fact]
     public void PreparaConexionUsaLasCuatroPropiedades()
     {
-      var Cadena = new SqlConnectionStringBuilder(Conexion.preparaConexion());
-      Assert.Equal("127.0.0.1," + ServidorFixture.Puerto, Cadena.DataSource);
-      Assert.Equal("Pruebas", Cadena.InitialCatalog);
-      Assert.Equal("usuario", Cadena.UserID);
-      Assert.Equal("clave", Cadena.Password);
+      ServidorFixture.ApuntaAlServidor(Conexion.preparaConexion());
     }
 
     [Fact]

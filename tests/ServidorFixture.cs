@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -29,6 +30,18 @@ namespace ClsConexionBD.Tests
     public ClsConexion Conexion()
     {
       return new ClsConexion { Ser = "127.0.0.1," + Puerto, Bd = "Pruebas", UsrDb = "usuario", UsrDbPass = "clave" };
+    }
+
+    /// <summary>
+    /// Checks that a connection string names the stand-in's server, database, user and password.
+    /// </summary>
+    public static void ApuntaAlServidor(string ConexionBd)
+    {
+      var Cadena = new SqlConnectionStringBuilder(ConexionBd);
+      Assert.Equal("127.0.0.1," + ServidorFixture.Puerto, Cadena.DataSource);
+      Assert.Equal("Pruebas", Cadena.InitialCatalog);
+      Assert.Equal("usuario", Cadena.UserID);
+      Assert.Equal("clave", Cadena.Password);
     }
 
     public void Dispose()
