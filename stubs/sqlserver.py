@@ -52,7 +52,7 @@ def column_kind(values):
 
 
 def declared_kind(declared):
-  # SQLite's own affinity rules, in its order.
+  # SQLite's affinity rules, in its order, with binary and image columns taken as blobs.
   for kind, pattern in (('i', 'INT'), ('s', 'CHAR|CLOB|TEXT'), ('b', 'BLOB|BINARY|IMAGE'), ('f', 'REAL|FLOA|DOUB')):
     if re.search(pattern, declared, re.I):
       return kind
