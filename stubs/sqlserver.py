@@ -16,6 +16,9 @@ COLLATION = bytes.fromhex('0904d00034')  # SQL_Latin1_General_CP1_CI_AS
 # Column kinds sent back: bigint, float, nvarchar(max) and varbinary(max).
 TYPE_INFO = {'i': b'\x26\x08', 'f': b'\x6d\x08', 's': b'\xe7\xff\xff' + COLLATION, 'b': b'\xa5\xff\xff'}
 LONG_TYPES = (0x22, 0x23, 0x63)  # image, text, ntext
+BYTE_LENGTH_TYPES = (0x26, 0x68, 0x6D)  # intn, bitn, floatn
+UNICODE_TYPES = (0x63, 0xE7, 0xEF)  # ntext, nvarchar, nchar
+ANSI_TYPES = (0x23, 0xA7, 0xAF)  # text, varchar, char
 FMTONLY = re.compile(r'select @@trancount; SET FMTONLY ON select \* from (.+) SET FMTONLY OFF exec', re.I)
 INSERT_BULK = re.compile(r'insert bulk (.+?) \(', re.I)
 
@@ -103,15 +106,15 @@ class Reader:
 
   def type_info(self):
     kind = self.unpack('B')
-    if kind in (0x26, 0x68, 0x6D):  # intn, bitn, floatn
+    if kind in BYTE_LENGTH_TYPES:
       return kind, self.unpack('B')
     size = self.unpack('<I' if kind in LONG_TYPES else '<H')
-    if kind in (0x23, 0x63, 0xA7, 0xAF, 0xE7, 0xEF):  # character types carry a collation
+    if kind in UNICODE_TYPES + ANSI_TYPES:  # character types carry a collation
       self.take(5)
     return kind, size
 
   def value(self, kind, size):
-    if kind in (0x26, 0x68, 0x6D):
+    if kind in BYTE_LENGTH_TYPES:
       data = self.take(self.unpack('B'))
       if not data:
         return None
@@ -132,9 +135,9 @@ class Reader:
       if length == (0xFFFFFFFF if long_type else 0xFFFF):
         return None
       data = self.take(length)
-    if kind in (0x63, 0xE7, 0xEF):
+    if kind in UNICODE_TYPES:
       return data.decode('utf-16-le')
-    return data.decode('cp1252') if kind in (0x23, 0xA7, 0xAF) else data
+    return data.decode('cp1252') if kind in ANSI_TYPES else data
 
 
 class Connection(socketserver.StreamRequestHandler):
