@@ -87,8 +87,10 @@ namespace ClsConexionBD
       catch (Exception Ex)
       {
         // Undoes the statement by the transaction name used at BeginTransaction, then closes the
-        // connection and rethrows with a Spanish prefix.
-        Tran.Rollback("Consultas");
+        // connection and rethrows with a Spanish prefix. A failure before BeginTransaction leaves
+        // Tran null or from an earlier call, so only a transaction still open on Con is undone.
+        if (Tran?.Connection == Con)
+          Tran.Rollback("Consultas");
         Con.Close();
         throw new Exception("Error al Registrar/Actualizar la Informacion. Detalle del Erorr: " + Ex.Message);
       }
@@ -126,6 +128,7 @@ namespace ClsConexionBD
       }
       catch (Exception Ex)
       {
+        conexionSQL.Close();
         throw new Exception(Ex.Message);
       }
     }
@@ -161,7 +164,8 @@ namespace ClsConexionBD
       }
       catch (Exception Ex)
       {
-        Tran.Rollback();
+        if (Tran?.Connection == Con)
+          Tran.Rollback();
         Con.Close();
         throw new Exception("No se ha podido realizar la consulta Detalle de Error: " + Ex.Message);
       }
@@ -195,7 +199,8 @@ namespace ClsConexionBD
       }
       catch (Exception Ex)
       {
-        Tran.Rollback();
+        if (Tran?.Connection == Con)
+          Tran.Rollback();
         Con.Close();
         throw new Exception("No se ha podido realizar la consulta Detalle de Error: " + Ex.Message);
       }
@@ -225,7 +230,7 @@ namespace ClsConexionBD
 
         MemoryStream Ms = new MemoryStream();
         pbImagen.Image.Save(Ms, ImageFormat.Png);
-        Cm.Parameters["@Imagen"].Value = Ms.GetBuffer();
+        Cm.Parameters["@Imagen"].Value = Ms.ToArray();
 
 
         Cm.ExecuteNonQuery();
@@ -234,7 +239,8 @@ namespace ClsConexionBD
       }
       catch (Exception Ex)
       {
-        Tran.Rollback("Consultas");
+        if (Tran?.Connection == Con)
+          Tran.Rollback("Consultas");
         Con.Close();
         throw new Exception(Ex.Message);
       }
@@ -265,7 +271,8 @@ namespace ClsConexionBD
       }
       catch (Exception Ex)
       {
-        Tran.Rollback("Consultas");
+        if (Tran?.Connection == Con)
+          Tran.Rollback("Consultas");
         Con.Close();
         throw new Exception(Ex.Message);
       }

@@ -56,7 +56,8 @@ namespace ClsConexionBD
             }
             catch (Exception ex)
             {
-                Tran.Rollback("Consultas");
+                if (Tran?.Connection == conn)
+                    Tran.Rollback("Consultas");
                 conn.Close();
                 throw new Exception("Error al Registrar/Actualizar la Informacion. Detalle del Erorr: " + ex.Message);
             }
@@ -83,17 +84,18 @@ namespace ClsConexionBD
                 sqlCommand.Parameters.Add("@Imagen", SqlDbType.Image);
                 MemoryStream memoryStream = new MemoryStream();
                 pbImagen.Image.Save(memoryStream, ImageFormat.Png);
-                sqlCommand.Parameters["@Imagen"].Value = memoryStream.GetBuffer();
+                sqlCommand.Parameters["@Imagen"].Value = memoryStream.ToArray();
                 sqlCommand.ExecuteNonQuery();
-                // The caller's image is disposed after a successful update, so the PictureBox
+                Tran.Commit();
+                // The caller's image is disposed once the update is committed, so the PictureBox
                 // needs a new image before it is drawn or saved again.
                 pbImagen.Image.Dispose();
-                Tran.Commit();
                 sqlConnection.Close();
             }
             catch (Exception ex)
             {
-                Tran.Rollback("Consultas");
+                if (Tran?.Connection == sqlConnection)
+                    Tran.Rollback("Consultas");
                 sqlConnection.Close();
                 throw new Exception(ex.Message);
             }
@@ -120,7 +122,8 @@ namespace ClsConexionBD
             }
             catch (Exception ex)
             {
-                Tran.Rollback("Consultas");
+                if (Tran?.Connection == conn)
+                    Tran.Rollback("Consultas");
                 conn.Close();
                 throw new Exception(ex.Message);
             }
@@ -189,7 +192,8 @@ namespace ClsConexionBD
             }
             catch (Exception ex)
             {
-                Tran.Rollback();
+                if (Tran?.Connection == conn)
+                    Tran.Rollback();
                 conn.Close();
                 throw new Exception("No se ha podido realizar la consulta Detalle de Error: " + ex.Message);
             }

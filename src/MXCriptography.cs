@@ -27,7 +27,11 @@ namespace ClsConexionBD
                 MemoryStream memoryStream = new MemoryStream(array);
                 CryptoStream cryptoStream = new CryptoStream(memoryStream,
                     rijndael.CreateDecryptor(key2, iv2), CryptoStreamMode.Read);
-                int count = cryptoStream.Read(array2, 0, array2.Length);
+                // A read may return fewer bytes than asked for, so it repeats until the stream ends.
+                int count = 0;
+                int read;
+                while ((read = cryptoStream.Read(array2, count, array2.Length - count)) > 0)
+                    count += read;
                 memoryStream.Close();
                 cryptoStream.Close();
                 // Only the count bytes actually read are decoded, which keeps the unused part of

@@ -15,6 +15,12 @@ namespace ClsConexionBD.Tests
   public class ClsConexionEncripTests
   {
     private readonly ClsConexionEncrip Conexion = new ClsConexionEncrip();
+    private readonly ServidorFixture Servidor;
+
+    public ClsConexionEncripTests(ServidorFixture servidor)
+    {
+      Servidor = servidor;
+    }
 
     [Fact]
     public void PreparaConexionDesencriptaLosAjustes()
@@ -38,6 +44,13 @@ namespace ClsConexionBD.Tests
       var Ex = Assert.Throws<Exception>(() => Conexion.EjecutaSQL("insert into Abonos values (1); insert into NoExiste values (2)"));
       Assert.StartsWith("Error al Registrar/Actualizar la Informacion. Detalle del Erorr: ", Ex.Message);
       Assert.Equal(0, Conexion.RealizaConsulta("select * from Abonos").Rows.Count);
+      // With the server gone, the pooled connection fails before BeginTransaction.
+      Servidor.Detiene();
+      Exception SinServidor = Record.Exception(() => Conexion.EjecutaSQL("insert into Abonos values (3)"));
+      Servidor.Arranca();
+      Assert.IsType<Exception>(SinServidor);
+      Assert.StartsWith("Error al Registrar/Actualizar la Informacion. Detalle del Erorr: ", SinServidor.Message);
+      Assert.Equal(0, Conexion.EjecutaSQL("insert into Abonos values (4)"));
     }
 
     [Fact]

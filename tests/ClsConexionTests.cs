@@ -41,6 +41,10 @@ namespace ClsConexionBD.Tests
       Assert.StartsWith("Error al Registrar/Actualizar la Informacion. Detalle del Erorr: ", Ex.Message);
       Assert.Contains("NoExiste", Ex.Message);
       Assert.Equal(0, Conexion.RealizaConsulta("select * from Pagos").Rows.Count);
+      // A refused login fails before BeginTransaction, with Tran left from the calls above.
+      Conexion.UsrDbPass = "mala";
+      Ex = Assert.Throws<Exception>(() => Conexion.EjecutaSQL("insert into Pagos values (3)"));
+      Assert.Contains("Login failed for user 'usuario'", Ex.Message);
     }
 
     [Fact]
@@ -48,6 +52,10 @@ namespace ClsConexionBD.Tests
     {
       var Ex = Assert.Throws<Exception>(() => Conexion.RealizaConsulta("select * from NoExiste"));
       Assert.StartsWith("No se ha podido realizar la consulta Detalle de Error: ", Ex.Message);
+      // A refused login on a new instance fails while Tran is still null.
+      var SinAcceso = new ClsConexion { Ser = Conexion.Ser, Bd = Conexion.Bd, UsrDb = Conexion.UsrDb, UsrDbPass = "mala" };
+      Ex = Assert.Throws<Exception>(() => SinAcceso.RealizaConsulta("select 1"));
+      Assert.Contains("Login failed for user 'usuario'", Ex.Message);
     }
 
     [Fact]

@@ -13,10 +13,18 @@ namespace ClsConexionBD.Tests
   public class ServidorFixture : IDisposable
   {
     public const int Puerto = 14333;
-    private readonly Process Servidor;
+    private Process Servidor;
     private readonly string Archivo = Path.GetTempFileName();
 
     public ServidorFixture()
+    {
+      Arranca();
+    }
+
+    /// <summary>
+    /// Starts the stand-in on the same file, and empties the connection pools that a stop left dead.
+    /// </summary>
+    public void Arranca()
     {
       string Raiz = AppDomain.CurrentDomain.BaseDirectory;
       while (!File.Exists(Path.Combine(Raiz, "stubs", "sqlserver.py")))
@@ -25,6 +33,13 @@ namespace ClsConexionBD.Tests
         " --database Pruebas --user usuario --password clave --file \"" + Archivo + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
       // The stand-in prints its first line once it listens.
       Servidor.StandardOutput.ReadLine();
+      SqlConnection.ClearAllPools();
+    }
+
+    public void Detiene()
+    {
+      Servidor.Kill();
+      Servidor.WaitForExit();
     }
 
     public ClsConexion Conexion()
@@ -46,7 +61,7 @@ namespace ClsConexionBD.Tests
 
     public void Dispose()
     {
-      Servidor.Kill();
+      Detiene();
       File.Delete(Archivo);
     }
   }
