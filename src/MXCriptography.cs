@@ -16,27 +16,27 @@ namespace ClsConexionBD
             string result;
             try
             {
-                byte[] key2 = Convert.FromBase64String(key);
-                byte[] iv2 = Convert.FromBase64String(iv);
-                byte[] array = Convert.FromBase64String(CadenaEncriptada);
+                byte[] keyBytes = Convert.FromBase64String(key);
+                byte[] ivBytes = Convert.FromBase64String(iv);
+                byte[] encryptedBytes = Convert.FromBase64String(CadenaEncriptada);
                 // The plaintext is never longer than the ciphertext because of padding, so a
                 // buffer of the ciphertext length is enough. For example, 16 cipher bytes
                 // decrypting "abc" give count 3.
-                byte[] array2 = new byte[array.Length];
+                byte[] decryptedBytes = new byte[encryptedBytes.Length];
                 Rijndael rijndael = Rijndael.Create();
-                MemoryStream memoryStream = new MemoryStream(array);
+                MemoryStream memoryStream = new MemoryStream(encryptedBytes);
                 CryptoStream cryptoStream = new CryptoStream(memoryStream,
-                    rijndael.CreateDecryptor(key2, iv2), CryptoStreamMode.Read);
+                    rijndael.CreateDecryptor(keyBytes, ivBytes), CryptoStreamMode.Read);
                 // A read may return fewer bytes than asked for, so it repeats until the stream ends.
                 int count = 0;
                 int read;
-                while ((read = cryptoStream.Read(array2, count, array2.Length - count)) > 0)
+                while ((read = cryptoStream.Read(decryptedBytes, count, decryptedBytes.Length - count)) > 0)
                     count += read;
                 memoryStream.Close();
                 cryptoStream.Close();
                 // Only the count bytes actually read are decoded, which keeps the unused part of
                 // the buffer out of the text.
-                result = Encoding.UTF8.GetString(array2, 0, count);
+                result = Encoding.UTF8.GetString(decryptedBytes, 0, count);
             }
             catch (Exception ex)
             {
@@ -49,24 +49,24 @@ namespace ClsConexionBD
             string result;
             try
             {
-                byte[] key2 = Convert.FromBase64String(key);
-                byte[] iv2 = Convert.FromBase64String(iv);
+                byte[] keyBytes = Convert.FromBase64String(key);
+                byte[] ivBytes = Convert.FromBase64String(iv);
                 Rijndael rijndael = Rijndael.Create();
                 // The block size is set to 128 explicitly so the decryptor, which keeps the
                 // default, reads the same blocks.
                 rijndael.BlockSize = 128;
                 MemoryStream memoryStream = new MemoryStream();
                 CryptoStream cryptoStream = new CryptoStream(memoryStream,
-                    rijndael.CreateEncryptor(key2, iv2), CryptoStreamMode.Write);
+                    rijndael.CreateEncryptor(keyBytes, ivBytes), CryptoStreamMode.Write);
                 byte[] bytes = Encoding.UTF8.GetBytes(Cadena);
                 cryptoStream.Write(bytes, 0, bytes.Length);
                 // Writes the final padded block; without it the last block would be missing and
                 // decryption would fail.
                 cryptoStream.FlushFinalBlock();
-                byte[] inArray = memoryStream.ToArray();
+                byte[] encryptedBytes = memoryStream.ToArray();
                 memoryStream.Close();
                 cryptoStream.Close();
-                result = Convert.ToBase64String(inArray);
+                result = Convert.ToBase64String(encryptedBytes);
             }
             catch (Exception ex)
             {
