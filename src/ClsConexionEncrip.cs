@@ -37,7 +37,7 @@ namespace ClsConexionBD
         /// <param name="ConsultaSql">Instrucciónn SQL</param>
         public int EjecutaSQL(string ConsultaSql)
         {
-            int num;
+            int result;
             try
             {
                 // One connection object is reused by several methods. ConnectionString can only be
@@ -52,7 +52,7 @@ namespace ClsConexionBD
                 sqlCommand.ExecuteNonQuery();
                 Tran.Commit();
                 conn.Close();
-                num = 0;
+                result = 0;
             }
             catch (Exception ex)
             {
@@ -61,7 +61,7 @@ namespace ClsConexionBD
                 conn.Close();
                 throw new Exception("Error al Registrar/Actualizar la Informacion. Detalle del Erorr: " + ex.Message);
             }
-            return num;
+            return result;
         }
 
         /// <summary>
@@ -143,16 +143,14 @@ namespace ClsConexionBD
                 // A missing setting reaches Convert.FromBase64String as null and throws.
                 key = ConfigurationManager.AppSettings["Key"];
                 iv = ConfigurationManager.AppSettings["IV"];
-                // Despite the variable names, these hold the encrypted Base64 text; they are
-                // decrypted just below.
-                var decryptedHost = ConfigurationManager.AppSettings["Host"];
-                var decryptedUserName = ConfigurationManager.AppSettings["UserName"];
-                var decryptedPassword = ConfigurationManager.AppSettings["Password"];
-                var decryptedDatabase = ConfigurationManager.AppSettings["DatabaseName"];
-                Host = mXCriptography.DesencriptaCadena(decryptedHost, key, iv);
-                UserDatabase = mXCriptography.DesencriptaCadena(decryptedUserName, key, iv);
-                PasswordDatabase = mXCriptography.DesencriptaCadena(decryptedPassword, key, iv);
-                Database = mXCriptography.DesencriptaCadena(decryptedDatabase, key, iv);
+                var encryptedHost = ConfigurationManager.AppSettings["Host"];
+                var encryptedUserName = ConfigurationManager.AppSettings["UserName"];
+                var encryptedPassword = ConfigurationManager.AppSettings["Password"];
+                var encryptedDatabase = ConfigurationManager.AppSettings["DatabaseName"];
+                Host = mXCriptography.DesencriptaCadena(encryptedHost, key, iv);
+                UserDatabase = mXCriptography.DesencriptaCadena(encryptedUserName, key, iv);
+                PasswordDatabase = mXCriptography.DesencriptaCadena(encryptedPassword, key, iv);
+                Database = mXCriptography.DesencriptaCadena(encryptedDatabase, key, iv);
                 // Here the open fails after 10 seconds, unlike the unlimited wait in ClsConexion.
                 conexionBd = $"Data Source={Host};Initial Catalog={Database};Persist Security Info=True;User ID={UserDatabase};Password={PasswordDatabase}" +
                     "; Application Name = USI; MultipleActiveResultSets = true; Min Pool Size = 1;Max Pool Size=100;Connect Timeout=10";
@@ -171,7 +169,7 @@ namespace ClsConexionBD
         /// <param name="ConsultaSql">Consulta Sql</param>
         public DataTable RealizaConsulta(string ConsultaSql)
         {
-            DataTable dt2;
+            DataTable result;
             try
             {
                 DataTable dt = new DataTable();
@@ -188,7 +186,7 @@ namespace ClsConexionBD
                 sqlDataAdapter.Fill(dt);
                 Tran.Commit();
                 conn.Close();
-                dt2 = dt;
+                result = dt;
             }
             catch (Exception ex)
             {
@@ -197,7 +195,7 @@ namespace ClsConexionBD
                 conn.Close();
                 throw new Exception("No se ha podido realizar la consulta Detalle de Error: " + ex.Message);
             }
-            return dt2;
+            return result;
         }
 
         /// <summary>
