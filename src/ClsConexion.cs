@@ -113,15 +113,13 @@ namespace ClsConexionBD
         // if a later batch fails.
         using (SqlBulkCopy transfiereDatos = new SqlBulkCopy(conexionSQL))
         {
-          DataTable d = new DataTable();
-          // Only the first table of the DataSet is copied. Its columns map to the destination by
-          // position unless mappings are added.
-          d = ds.Tables[0];
           // Rows are sent 100000 per batch. The timeout is in seconds, so 10000 allows about 2.8
           // hours.
           transfiereDatos.BatchSize = 100000;
           transfiereDatos.BulkCopyTimeout = 10000;
           transfiereDatos.DestinationTableName = NombreTablaDestino;
+          // Only the first table of the DataSet is copied. Its columns map to the destination by
+          // position unless mappings are added.
           transfiereDatos.WriteToServer(ds.Tables[0]);
         }
         conexionSQL.Close();

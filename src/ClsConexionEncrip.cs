@@ -212,10 +212,8 @@ namespace ClsConexionBD
                 conn.Open();
                 using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(conn))
                 {
-                    DataTable destinationData = new DataTable();
                     // Only the first table is copied, using the same batch size and timeout as in
                     // ClsConexion.
-                    destinationData = ds.Tables[0];
                     sqlBulkCopy.BatchSize = 100000;
                     sqlBulkCopy.BulkCopyTimeout = 10000;
                     sqlBulkCopy.DestinationTableName = NombreTablaDestino;
