@@ -1,5 +1,3 @@
-using ClsConexionBD;
-
 namespace ClsConexionBD
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using ClsConexionBD;
 using Xunit;
 
 namespace ClsConexionBD.Tests
